@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace LorneRia.App
+{
+    public partial class App : Application
+    {
+    }
+}
