@@ -43,15 +43,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
     private string _lastProcessedHypothesisText = string.Empty;
     private bool _isInitializing = true;
     private bool _isApplyingRemoteSnapshot;
-    private string _scriptText = """
-Welcome everyone, and thank you for joining us today.
-
-We are going to move quickly, stay sharp, and keep the room connected.
-
-If you are reading this on the downstage monitor, LorneRia is ready.
-
-Advance manually from the operator controls, or enable local AI follow when the speech engine is connected.
-""";
+    private string _scriptText = AppSettings.DefaultScriptText;
     private int _currentSegmentIndex;
     private int _currentSegmentWordIndex;
     private ScriptSegment? _selectedSegment;

@@ -248,6 +248,23 @@ public static partial class PrompterTextFit
         return scrollViewer.ViewportHeight * fraction;
     }
 
+    /// <summary>
+    /// Walks up the visual parents to the nearest element of type T.
+    /// </summary>
+    private static T? FindVisualAncestor<T>(DependencyObject element)
+        where T : DependencyObject
+    {
+        for (var parent = VisualTreeHelper.GetParent(element); parent is not null; parent = VisualTreeHelper.GetParent(parent))
+        {
+            if (parent is T match)
+            {
+                return match;
+            }
+        }
+
+        return null;
+    }
+
     private static double MeasureTextHeight(TextBlock textBlock, double maxWidth, double fontSize)
     {
         // Empty or whitespace-only text measures as 0, so it always fits at the base size.

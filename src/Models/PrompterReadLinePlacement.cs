@@ -1,0 +1,9 @@
+namespace LorneRia.App.Models;
+
+public enum PrompterReadLinePlacement
+{
+    Top,
+    Middle,
+    Bottom,
+    Center
+}

@@ -1,0 +1,8 @@
+namespace LorneRia.App.Models;
+
+public enum PrompterRunState
+{
+    Idle,
+    Running,
+    Paused
+}

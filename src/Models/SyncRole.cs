@@ -1,0 +1,8 @@
+namespace LorneRia.App.Models;
+
+public enum SyncRole
+{
+    Standalone,
+    Primary,
+    Backup
+}
