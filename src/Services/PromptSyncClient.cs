@@ -99,8 +99,11 @@ public sealed class PromptSyncClient : IDisposable
         finally
         {
             // Every exit from the loop, including an error or the primary closing, ends the
-            // connection and reports it.
-            Disconnect();
+            // connection and reports it, unless a newer connection has already replaced it.
+            if (ReferenceEquals(_client, client))
+            {
+                Disconnect();
+            }
         }
     }
 }

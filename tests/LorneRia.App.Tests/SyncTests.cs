@@ -1,0 +1,94 @@
+using LorneRia.App.Models;
+using LorneRia.App.Services;
+
+namespace LorneRia.App.Tests;
+
+public class SyncTests
+{
+    private static PrompterSnapshot Snapshot(long revision) => new()
+    {
+        SourceMachine = "PRIMARY",
+        Revision = revision,
+        ScriptText = "One.\n\nTwo.",
+        CurrentSegmentIndex = 1,
+        CurrentSegmentWordIndex = 2,
+        RunState = PrompterRunState.Running,
+        PromptSpeedWordsPerMinute = 170,
+        MirrorOutput = true,
+        Branding = new BrandingSettings { AppName = "Studio B" }
+    };
+
+    private static TaskCompletionSource<PrompterSnapshot> ReceiveNext(PromptSyncClient client)
+    {
+        var received = new TaskCompletionSource<PrompterSnapshot>(TaskCreationOptions.RunContinuationsAsynchronously);
+        client.SnapshotReceived += (_, snapshot) => received.TrySetResult(snapshot);
+        return received;
+    }
+
+    [Fact]
+    public async Task Broadcast_ReachesAConnectedBackupWithItsFields()
+    {
+        var port = TestPorts.FreeLoopbackPort();
+        using var host = new PromptSyncHost();
+        using var client = new PromptSyncClient();
+        var connected = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        host.StatusChanged += (_, status) =>
+        {
+            if (status.StartsWith("Backup connected"))
+            {
+                connected.TrySetResult();
+            }
+        };
+        var received = ReceiveNext(client);
+
+        await host.StartAsync(port);
+        await client.ConnectAsync("127.0.0.1", port);
+        await connected.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        await host.BroadcastAsync(Snapshot(7));
+        var snapshot = await TestPorts.Within(received.Task);
+
+        Assert.Equal(7, snapshot.Revision);
+        Assert.Equal("One.\n\nTwo.", snapshot.ScriptText);
+        Assert.Equal(1, snapshot.CurrentSegmentIndex);
+        Assert.Equal(2, snapshot.CurrentSegmentWordIndex);
+        Assert.Equal(PrompterRunState.Running, snapshot.RunState);
+        Assert.Equal(170, snapshot.PromptSpeedWordsPerMinute);
+        Assert.True(snapshot.MirrorOutput);
+        Assert.Equal("Studio B", snapshot.Branding.AppName);
+    }
+
+    [Fact]
+    public async Task ABackupJoiningLate_ReceivesTheLatestSnapshot()
+    {
+        var port = TestPorts.FreeLoopbackPort();
+        using var host = new PromptSyncHost();
+        using var client = new PromptSyncClient();
+        var received = ReceiveNext(client);
+
+        await host.StartAsync(port);
+        await host.BroadcastAsync(Snapshot(1));
+        await host.BroadcastAsync(Snapshot(2));
+        await client.ConnectAsync("127.0.0.1", port);
+
+        Assert.Equal(2, (await TestPorts.Within(received.Task)).Revision);
+    }
+
+    [Fact]
+    public async Task ABackupThatConnectsAgain_KeepsItsNewConnection()
+    {
+        var port = TestPorts.FreeLoopbackPort();
+        using var host = new PromptSyncHost();
+        using var client = new PromptSyncClient();
+
+        await host.StartAsync(port);
+        await client.ConnectAsync("127.0.0.1", port);
+        await Task.Delay(200);
+        await client.ConnectAsync("127.0.0.1", port);
+        await Task.Delay(200);
+        var received = ReceiveNext(client);
+        await host.BroadcastAsync(Snapshot(3));
+
+        Assert.Equal(3, (await TestPorts.Within(received.Task)).Revision);
+        Assert.True(client.IsConnected);
+    }
+}
