@@ -19,7 +19,7 @@ public sealed record ControlApiResult(bool Ok, string? Error, object? State);
 /// <param name="SpeedWordsPerMinute">Optional speed value in words per minute.</param>
 /// <param name="Steps">Optional step count.</param>
 public sealed record ControlApiCommand(
-    string Action,
-    string? ScriptText,
-    double? SpeedWordsPerMinute,
-    int? Steps);
+    [property: JsonPropertyName("action")] string Action,
+    [property: JsonPropertyName("text")] string? ScriptText,
+    [property: JsonPropertyName("wpm")] double? SpeedWordsPerMinute,
+    [property: JsonPropertyName("steps")] int? Steps);
