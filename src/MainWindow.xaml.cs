@@ -33,6 +33,17 @@ namespace LorneRia.App
             PrompterPreviewList.LostMouseCapture += OnPrompterPreviewLostMouseCapture;
             _rollingScrollTimer.Tick += OnRollingScrollTimerTick;
             Loaded += OnLoaded;
+            Closed += OnClosed;
+        }
+
+        /// <summary>
+        /// The flush runs on the pool, as the debounced save does, so waiting for it here cannot
+        /// deadlock the UI thread.
+        /// </summary>
+        private void OnClosed(object? sender, EventArgs e)
+        {
+            Task.Run(_viewModel.FlushAsync).GetAwaiter().GetResult();
+            _viewModel.Dispose();
         }
 
         private void OnViewModelPropertyChanged(object sender, PropertyChangedEventArgs e)

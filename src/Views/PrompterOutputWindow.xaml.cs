@@ -38,7 +38,7 @@ public partial class PrompterOutputWindow : Window
             PrompterScrollHelper.ScrollReadingPositionIntoReadZone(
                 OutputPrompterList,
                 _viewModel.CurrentReadingProgressFraction,
-                snapToTop: false);
+                animate: false);
         }
     }
 
@@ -78,7 +78,7 @@ public partial class PrompterOutputWindow : Window
                 PrompterScrollHelper.ScrollReadingPositionIntoReadZone(
                     OutputPrompterList,
                     _viewModel.CurrentReadingProgressFraction,
-                    snapToTop: false);
+                    animate: false);
             }
 
             return;
@@ -109,11 +109,11 @@ public partial class PrompterOutputWindow : Window
             return;
         }
 
-        // This line runs only when rolling is inactive, so snapToTop is always true here.
+        // This line runs only when rolling is inactive, so animate is always true here.
         PrompterScrollHelper.ScrollReadingPositionIntoReadZone(
             OutputPrompterList,
             _viewModel.CurrentReadingProgressFraction,
-            snapToTop: !IsRollingPrompterActive());
+            animate: !IsRollingPrompterActive());
     }
 
     private void OnLoaded(object sender, RoutedEventArgs e)
@@ -123,7 +123,7 @@ public partial class PrompterOutputWindow : Window
             PrompterScrollHelper.ScrollReadingPositionIntoReadZone(
                 OutputPrompterList,
                 _viewModel.CurrentReadingProgressFraction,
-                snapToTop: false);
+                animate: false);
             UpdateRollingScrollTimer();
         }
     }
