@@ -82,4 +82,17 @@ public sealed class ControlApiTests : IDisposable
         Assert.Equal(HttpStatusCode.NotFound, (await _http.GetAsync("api/command")).StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await _http.GetAsync("index.html")).StatusCode);
     }
+
+    [Fact]
+    public void Start_OnAPortInUse_ReportsItInsteadOfThrowing()
+    {
+        var port = new Uri(_service.Endpoint).Port;
+        using var second = new LorneRiaControlApiService(port, () => new { }, _ => new ControlApiResult(true, null, null));
+        var statuses = new List<string>();
+        second.StatusChanged += (_, status) => statuses.Add(status);
+
+        second.Start();
+
+        Assert.StartsWith($"Local API unavailable on {second.Endpoint}", Assert.Single(statuses));
+    }
 }

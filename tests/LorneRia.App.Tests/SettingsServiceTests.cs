@@ -48,16 +48,18 @@ public sealed class SettingsServiceTests : IDisposable
     }
 
     [Fact]
-    public async Task Load_OfAMalformedFile_GivesTheDefaults()
+    public async Task Load_OfAMalformedOrMissingFile_GivesTheDefaults()
     {
         var path = Path.Combine(_directory, "settings.json");
         Directory.CreateDirectory(_directory);
         await File.WriteAllTextAsync(path, "{ \"SyncPort\": ");
 
         var loaded = await new SettingsService(path).LoadAsync();
+        var missing = await new SettingsService(Path.Combine(_directory, "none.json")).LoadAsync();
 
         Assert.Equal(AppSettings.DefaultScriptText, loaded.ScriptText);
         Assert.Equal(145, loaded.PromptSpeedWordsPerMinute);
         Assert.Equal(52880, loaded.SyncPort);
+        Assert.Equal(52880, missing.SyncPort);
     }
 }

@@ -91,4 +91,28 @@ public class SyncTests
         Assert.Equal(3, (await TestPorts.Within(received.Task)).Revision);
         Assert.True(client.IsConnected);
     }
+
+    [Fact]
+    public async Task WhenThePrimaryStops_TheBackupDisconnects()
+    {
+        var port = TestPorts.FreeLoopbackPort();
+        using var host = new PromptSyncHost();
+        using var client = new PromptSyncClient();
+        var disconnected = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+        client.StatusChanged += (_, status) =>
+        {
+            if (status.StartsWith("Disconnected"))
+            {
+                disconnected.TrySetResult(status);
+            }
+        };
+
+        await host.StartAsync(port);
+        await client.ConnectAsync("127.0.0.1", port);
+        await Task.Delay(200);
+        host.Stop();
+
+        Assert.Equal("Disconnected from primary.", await TestPorts.Within(disconnected.Task));
+        Assert.False(client.IsConnected);
+    }
 }
