@@ -25,25 +25,31 @@ public class SyncTests
         return received;
     }
 
+    private static Task<string> NextStatus(Action<EventHandler<string>> subscribe, string prefix)
+    {
+        var seen = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+        subscribe((_, status) =>
+        {
+            if (status.StartsWith(prefix))
+            {
+                seen.TrySetResult(status);
+            }
+        });
+        return seen.Task;
+    }
+
     [Fact]
     public async Task Broadcast_ReachesAConnectedBackupWithItsFields()
     {
         var port = TestPorts.FreeLoopbackPort();
         using var host = new PromptSyncHost();
         using var client = new PromptSyncClient();
-        var connected = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
-        host.StatusChanged += (_, status) =>
-        {
-            if (status.StartsWith("Backup connected"))
-            {
-                connected.TrySetResult();
-            }
-        };
+        var connected = NextStatus(handler => host.StatusChanged += handler, "Backup connected");
         var received = ReceiveNext(client);
 
         await host.StartAsync(port);
         await client.ConnectAsync("127.0.0.1", port);
-        await connected.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        await TestPorts.Within(connected);
         await host.BroadcastAsync(Snapshot(7));
         var snapshot = await TestPorts.Within(received.Task);
 
@@ -98,21 +104,14 @@ public class SyncTests
         var port = TestPorts.FreeLoopbackPort();
         using var host = new PromptSyncHost();
         using var client = new PromptSyncClient();
-        var disconnected = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
-        client.StatusChanged += (_, status) =>
-        {
-            if (status.StartsWith("Disconnected"))
-            {
-                disconnected.TrySetResult(status);
-            }
-        };
+        var disconnected = NextStatus(handler => client.StatusChanged += handler, "Disconnected");
 
         await host.StartAsync(port);
         await client.ConnectAsync("127.0.0.1", port);
         await Task.Delay(200);
         host.Stop();
 
-        Assert.Equal("Disconnected from primary.", await TestPorts.Within(disconnected.Task));
+        Assert.Equal("Disconnected from primary.", await TestPorts.Within(disconnected));
         Assert.False(client.IsConnected);
     }
 }
