@@ -15,6 +15,7 @@ public sealed class PromptSyncHost : IDisposable
 {
     private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web);
     private readonly ConcurrentDictionary<Guid, ConnectedClient> _clients = new();
+    private readonly SemaphoreSlim _writeGate = new(1, 1);
     private TcpListener? _listener;
     private CancellationTokenSource? _cancellation;
     private PrompterSnapshot? _latestSnapshot;
@@ -54,18 +55,28 @@ public sealed class PromptSyncHost : IDisposable
         // Copy the entries so that backups joining or leaving during the writes don't affect this
         // loop.
         var clients = _clients.ToArray();
-        foreach (var client in clients)
+        // A backup's writer takes one write at a time, so broadcasts from several threads and
+        // from the accept loop wait their turn.
+        await _writeGate.WaitAsync(cancellationToken);
+        try
         {
-            try
+            foreach (var client in clients)
             {
-                await client.Value.Writer.WriteLineAsync(payload.AsMemory(), cancellationToken);
-                await client.Value.Writer.FlushAsync(cancellationToken);
+                try
+                {
+                    await client.Value.Writer.WriteLineAsync(payload.AsMemory(), cancellationToken);
+                    await client.Value.Writer.FlushAsync(cancellationToken);
+                }
+                catch
+                {
+                    // A failed write drops only that backup, and the rest still receive the payload.
+                    RemoveClient(client.Key);
+                }
             }
-            catch
-            {
-                // A failed write drops only that backup, and the rest still receive the payload.
-                RemoveClient(client.Key);
-            }
+        }
+        finally
+        {
+            _writeGate.Release();
         }
     }
 

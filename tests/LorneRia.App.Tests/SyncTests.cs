@@ -99,6 +99,34 @@ public class SyncTests
     }
 
     [Fact]
+    public async Task BroadcastsFromSeveralThreads_KeepTheBackupAndReachIt()
+    {
+        var port = TestPorts.FreeLoopbackPort();
+        using var host = new PromptSyncHost();
+        using var client = new PromptSyncClient();
+        var connected = NextStatus(handler => host.StatusChanged += handler, "Backup connected");
+        var dropped = NextStatus(handler => host.StatusChanged += handler, "Backup disconnected");
+        var count = 0;
+        var all = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        client.SnapshotReceived += (_, _) =>
+        {
+            if (Interlocked.Increment(ref count) == 40)
+            {
+                all.TrySetResult();
+            }
+        };
+
+        await host.StartAsync(port);
+        await client.ConnectAsync("127.0.0.1", port);
+        await TestPorts.Within(connected);
+        await Task.WhenAll(Enumerable.Range(1, 40).Select(revision => Task.Run(() => host.BroadcastAsync(new PrompterSnapshot { Revision = revision, ScriptText = new string('x', 100_000) }))));
+        await Task.WhenAny(all.Task, dropped).WaitAsync(TimeSpan.FromSeconds(10));
+
+        Assert.False(dropped.IsCompleted);
+        Assert.Equal(40, count);
+    }
+
+    [Fact]
     public async Task WhenThePrimaryStops_TheBackupDisconnects()
     {
         var port = TestPorts.FreeLoopbackPort();
