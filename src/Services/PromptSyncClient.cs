@@ -14,6 +14,7 @@ public sealed class PromptSyncClient : IDisposable
     private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web);
     private TcpClient? _client;
     private CancellationTokenSource? _cancellation;
+    private readonly object _gate = new();
 
     public event EventHandler<PrompterSnapshot>? SnapshotReceived;
     public event EventHandler<string>? StatusChanged;
@@ -32,27 +33,44 @@ public sealed class PromptSyncClient : IDisposable
         _ = Task.Run(() => ReceiveLoopAsync(_client!, _cancellation.Token), CancellationToken.None);
     }
 
-    public void Disconnect()
+    /// <summary>
+    /// The connection is taken under a lock, so when the user and an ending receive loop disconnect
+    /// at once, only one of them cancels and closes it. A receive loop passes its own client and
+    /// leaves a newer connection open.
+    /// </summary>
+    public void Disconnect(TcpClient? onlyClient = null)
     {
-        _cancellation?.Cancel();
-        _cancellation?.Dispose();
-        _cancellation = null;
+        CancellationTokenSource? cancellation;
+        TcpClient? client;
+        lock (_gate)
+        {
+            if (onlyClient is not null && !ReferenceEquals(_client, onlyClient))
+            {
+                return;
+            }
+
+            cancellation = _cancellation;
+            client = _client;
+            _cancellation = null;
+            _client = null;
+        }
+
+        cancellation?.Cancel();
+        cancellation?.Dispose();
 
         try
         {
-            _client?.Close();
-            _client?.Dispose();
+            client?.Close();
+            client?.Dispose();
         }
         catch
         {
         }
 
-        if (_client is not null)
+        if (client is not null)
         {
             StatusChanged?.Invoke(this, "Disconnected from primary.");
         }
-
-        _client = null;
     }
 
     public void Dispose()
@@ -100,10 +118,7 @@ public sealed class PromptSyncClient : IDisposable
         {
             // Every exit from the loop, including an error or the primary closing, ends the
             // connection and reports it, unless a newer connection has already replaced it.
-            if (ReferenceEquals(_client, client))
-            {
-                Disconnect();
-            }
+            Disconnect(client);
         }
     }
 }
