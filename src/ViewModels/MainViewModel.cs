@@ -245,8 +245,9 @@ public sealed class MainViewModel : ObservableObject, IDisposable
                 SetCurrentSegmentWordIndex(0, broadcast: false);
                 RaisePromptProperties();
                 // Every cue change restarts the timed schedule, so the new cue gets its full
-                // duration.
+                // duration, and restarts the timer that a speech-anchored cue had stopped.
                 ScheduleNextAutoAdvance();
+                UpdateAutoAdvanceTimer(resetSchedule: false);
                 PersistAndBroadcast(saveOnly: false);
             }
         }
@@ -778,7 +779,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
     public string SpeedText => $"{PromptSpeedWordsPerMinute:0} wpm";
     public string SyncRoleText => SyncRole.ToString();
     public bool IsBackupFollower => SyncRole == SyncRole.Backup;
-    public bool UseTimedRollingScroll => RunState == PrompterRunState.Running && !HasCurrentFollowerProgressAnchor();
+    public bool UseTimedRollingScroll => RunState == PrompterRunState.Running && !(AutoFollowEnabled && HasCurrentFollowerProgressAnchor());
     public long ManualScrollRequestId => _manualScrollRequestId;
     public double ManualScrollDeltaPixels => _manualScrollDeltaPixels;
     /// <summary>
