@@ -25,7 +25,7 @@ public sealed class SettingsService
 
     /// <summary>
     /// A missing, unreadable or malformed file, or a JSON null, yields default settings instead of
-    /// an error.
+    /// an error. A cancelled load throws, so the caller does not take defaults for saved settings.
     /// </summary>
     public async Task<AppSettings> LoadAsync(CancellationToken cancellationToken = default)
     {
@@ -40,7 +40,7 @@ public sealed class SettingsService
             return await JsonSerializer.DeserializeAsync<AppSettings>(stream, SerializerOptions, cancellationToken)
                 ?? new AppSettings();
         }
-        catch
+        catch (Exception exception) when (exception is not OperationCanceledException)
         {
             return new AppSettings();
         }
