@@ -120,7 +120,7 @@ public class SyncTests
         await client.ConnectAsync("127.0.0.1", port);
         await TestPorts.Within(connected);
         await Task.WhenAll(Enumerable.Range(1, 40).Select(revision => Task.Run(() => host.BroadcastAsync(new PrompterSnapshot { Revision = revision, ScriptText = new string('x', 100_000) }))));
-        await Task.WhenAny(all.Task, dropped).WaitAsync(TimeSpan.FromSeconds(10));
+        await TestPorts.Within(Task.WhenAny(all.Task, dropped));
 
         Assert.False(dropped.IsCompleted);
         Assert.Equal(40, count);
