@@ -71,7 +71,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
     private bool _isLicenseBusy;
     private bool _showNextLine = true;
     private bool _mirrorOutput;
-    private double _promptSpeedWordsPerMinute = 145;
+    private double _promptSpeedWordsPerMinute = DefaultPromptSpeedWordsPerMinute;
     private PrompterReadLinePlacement _readLinePlacement;
     private double _outputFontSize = 74;
     private double _previewFontSize = 46;
@@ -1097,10 +1097,10 @@ public sealed class MainViewModel : ObservableObject, IDisposable
     private static Thickness CreatePrompterRunwayMargin(int index, int count)
     {
         const double edgeGap = 92;
-        const double firstBottomClearance = 1600;
+        const double firstTopClearance = 1600;
         const double lastBottomClearance = 2600;
 
-        var top = index == 0 ? firstBottomClearance : 0;
+        var top = index == 0 ? firstTopClearance : 0;
         var bottom = index == count - 1 ? lastBottomClearance : 0;
         return new Thickness(edgeGap, top, edgeGap, bottom);
     }
@@ -1451,15 +1451,14 @@ public sealed class MainViewModel : ObservableObject, IDisposable
     }
 
     /// <summary>
-    /// Cue length in seconds is words × 60 / wpm, with MinimumPromptSpeedWordsPerMinute (60)
-    /// standing in for seconds per minute, so changing that constant rescales every cue. Example:
-    /// 12 words at 145 wpm gives 12 × 60 / 145 ≈ 4.97 s. A 2-word cue gives about 0.83 s and is
-    /// raised to the 1.35 s floor. Empty text still counts as one word.
+    /// Cue length in seconds is words × 60 / wpm. Example: 12 words at 145 wpm gives
+    /// 12 × 60 / 145 ≈ 4.97 s. A 2-word cue gives about 0.83 s and is raised to the 1.35 s floor.
+    /// Empty text still counts as one word.
     /// </summary>
     private TimeSpan GetCurrentCueDuration()
     {
         var words = Math.Max(1, CountWords(CurrentOutputText));
-        var seconds = words * MinimumPromptSpeedWordsPerMinute / PromptSpeedWordsPerMinute;
+        var seconds = words * SecondsPerMinute / PromptSpeedWordsPerMinute;
         return TimeSpan.FromSeconds(Math.Max(MinimumCueDuration.TotalSeconds, seconds));
     }
 
@@ -1522,7 +1521,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
         // Example: 2 s after the anchor at 150 wpm gives 2 × 150 / 60 = 5 words. On a 20-word line
         // that adds 0.25, which the lead limit cuts to 0.22.
         var elapsed = Math.Max(0, (DateTimeOffset.UtcNow - _lastFollowerProgressAt).TotalSeconds);
-        var estimatedWords = elapsed * PromptSpeedWordsPerMinute / MinimumPromptSpeedWordsPerMinute;
+        var estimatedWords = elapsed * PromptSpeedWordsPerMinute / SecondsPerMinute;
         var estimatedFraction = _lastFollowerProgressFraction + (estimatedWords / prompterLine.WordCount);
         estimatedFraction = Math.Min(estimatedFraction, _lastFollowerProgressFraction + FollowerProgressLeadLimit);
         return Math.Clamp(Math.Max(wordProgress, estimatedFraction), 0, 1);
@@ -1646,11 +1645,9 @@ public sealed class MainViewModel : ObservableObject, IDisposable
             Monitors.Add(monitor);
         }
 
-        var monitorToSelect = Monitors.FirstOrDefault(monitor => string.Equals(monitor.Id, currentId, StringComparison.OrdinalIgnoreCase))
+        SelectedMonitor = Monitors.FirstOrDefault(monitor => string.Equals(monitor.Id, currentId, StringComparison.OrdinalIgnoreCase))
             ?? Monitors.FirstOrDefault(monitor => !monitor.IsPrimary)
             ?? Monitors.FirstOrDefault();
-
-        SelectedMonitor = monitorToSelect;
 
         DisplayStatus = Monitors.Count == 0
             ? "No displays found."
@@ -2398,6 +2395,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
     private const double MinimumPromptSpeedWordsPerMinute = 60;
     private const double MaximumPromptSpeedWordsPerMinute = 260;
     private const double PromptSpeedStep = 10;
+    private const double SecondsPerMinute = 60;
     private const int DefaultControlApiPort = 52910;
     private const double MinimumOutputFontSize = 36;
     private const double MaximumOutputFontSize = 168;
