@@ -81,7 +81,7 @@ public sealed class LocalScriptFollowerService
             }
 
             coverage = Math.Clamp(coverage, 0, 1);
-            var observedWord = Math.Clamp(matched.LastSegmentIndex + 1, 0, segmentWords.Length);
+            var observedWord = Math.Clamp(matched.LastWordIndex + 1, 0, segmentWords.Length);
             var candidate = new RecognitionMatch(
                 segmentIndex,
                 observedWord,
@@ -97,19 +97,19 @@ public sealed class LocalScriptFollowerService
         return best;
     }
 
-    private static (int MatchedWords, int LastSegmentIndex, int LongestRun) GetOrderedMatch(
+    private static (int MatchedWords, int LastWordIndex, int LongestRun) GetOrderedMatch(
         string[] segmentWords,
         string[] recognizedWords)
     {
         var bestMatchedWords = 0;
-        var bestLastSegmentIndex = -1;
+        var bestLastWordIndex = -1;
         var bestLongestRun = 0;
 
         for (var startSegmentWord = 0; startSegmentWord < segmentWords.Length; startSegmentWord++)
         {
             var segmentWordIndex = startSegmentWord;
             var matchedWords = 0;
-            var lastSegmentIndex = -1;
+            var lastWordIndex = -1;
             var currentRun = 0;
             var longestRun = 0;
 
@@ -128,9 +128,9 @@ public sealed class LocalScriptFollowerService
                 }
 
                 matchedWords++;
-                currentRun = foundIndex == lastSegmentIndex + 1 ? currentRun + 1 : 1;
+                currentRun = foundIndex == lastWordIndex + 1 ? currentRun + 1 : 1;
                 longestRun = Math.Max(longestRun, currentRun);
-                lastSegmentIndex = foundIndex;
+                lastWordIndex = foundIndex;
                 segmentWordIndex = foundIndex + 1;
 
                 if (segmentWordIndex >= segmentWords.Length)
@@ -140,15 +140,15 @@ public sealed class LocalScriptFollowerService
             }
 
             if (matchedWords > bestMatchedWords ||
-                (matchedWords == bestMatchedWords && lastSegmentIndex > bestLastSegmentIndex))
+                (matchedWords == bestMatchedWords && lastWordIndex > bestLastWordIndex))
             {
                 bestMatchedWords = matchedWords;
-                bestLastSegmentIndex = lastSegmentIndex;
+                bestLastWordIndex = lastWordIndex;
                 bestLongestRun = longestRun;
             }
         }
 
-        return (bestMatchedWords, bestLastSegmentIndex, bestLongestRun);
+        return (bestMatchedWords, bestLastWordIndex, bestLongestRun);
     }
 
     private static int FindNextWord(string[] words, int startIndex, string recognizedWord)
